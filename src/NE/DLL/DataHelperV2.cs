@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace NORDALIO.NE.DLL
+{
+    /// <summary>
+    /// Parses length-prefixed frames: two head bytes, a big-endian 16-bit length, then the body
+    /// holding a checksum and the end byte.
+    /// </summary>
+    public class DataHelperV2
+    {
+        public virtual event EventHandler<byte[]> PackageRecive;
+
+        public void Init()
+        {
+            new Task(Pro_普通有头有尾定长).Start();
+        }
+
+        public void Handle(byte[] bs)
+        {
+            for (int i = 0; i < bs.Length; i++)
+            {
+                bufs.Enqueue(bs[i]);
+            }
+            flag_Recive.Set();
+        }
+
+        protected ConcurrentQueue<byte> bufs = new ConcurrentQueue<byte>();
+        protected AutoResetEvent flag_Recive = new AutoResetEvent(false);
+        byte head = 0xAA;
+        byte end = 0xEE;
+        protected void Pro_普通有头有尾定长()
+        {
+
+
+            List<byte> ls = new List<byte>();
+
+            while (true)
+            {
+                flag_Recive.WaitOne();
+                while (bufs.IsEmpty == false)
+                {
+                    // Waits until at least two head and two end bytes are queued before trying a
+                    // frame; this scans the whole queue every pass.
+                    if (bufs.Count(e => e == head) < 2 || bufs.Count(e => e == end) < 2) break;
+                    bufs.TryPeek(out var headr);
+                    if (headr != head)
+                    {
+                        bufs.TryDequeue(out var _);
+                        continue;
+                    }
+                    ls.Clear();
+                    if (bufs.TryDequeue(out var headb))
+                    {
+                        ls.Add(headb);
+                    }
+                    bufs.TryPeek(out var headb2);
+                    // The second byte must also be a head; otherwise both bytes are dropped and
+                    // the search starts again.
+                    if (headb2 != head)
+                    {
+                        bufs.TryDequeue(out var _);
+                        ls.Clear();
+                        continue;
+                    }
+                    if (bufs.TryDequeue(out var headb2X))
+                    {
+                        ls.Add(headb2X);
+                    }
+                    var lens = new byte[2];
+                    for (int i = 0; i < 2; i++)
+                    {
+                        bufs.TryDequeue(out var len);
+                        lens[i] = len;
+                        ls.Add(len);
+                    }
+
+                    // The length is sent high byte first, so it is reversed for little-endian
+                    // BitConverter, e.g. 00 07 gives 7.
+                    var len1 = BitConverter.ToInt16(lens.Reverse().ToArray(), 0);
+                    // If the body has not fully arrived, the bytes already taken are lost when the
+                    // loop breaks.
+                    if (bufs.Count < len1) break;
+                    for (int i = 0; i < len1; i++)
+                    {
+                        bufs.TryDequeue(out var _3);
+                        ls.Add(_3);
+                    }
+
+                    if (!DoCheck(ls)) continue;
+                    if (ls.Last() != end)
+                    {
+                        // Accepts the end byte either last or one before last.
+                        if (ls[ls.Count - 2] != end) continue;
+                    }
+                    HandlePackage(ls.ToArray());
+                }
+            }
+        }
+        /// <summary>
+        /// The checksum is the two bytes just before the last two and covers everything from the
+        /// length field up to it.
+        /// </summary>
+        private bool DoCheck(List<byte> ls)
+        {
+            if (ls.Count < 6) return false;
+            var checkBytes = ls.GetRange(ls.Count() - 4, 2).ToArray();
+            var check = BitConverter.ToInt16(checkBytes.Reverse().ToArray(), 0);
+            var cmd = ls.GetRange(2, ls.Count() - 4 - 2).ToArray();
+            var checkReslut = checksum(cmd);
+            return checkReslut == check;
+        }
+
+        private int checksum(byte[] data)
+        {
+            var cs = 0;
+            foreach (var d in data)
+            {
+                // A plain byte sum kept to 16 bits, e.g. 0xFF+0x02 gives 0x0101.
+                cs += d;
+            }
+            cs &= 0xffff;
+            return cs;
+        }
+
+        private void HandlePackage(byte[] ls)
+        {
+            PackageRecive?.BeginInvoke(this, ls, null, null);
+        }
+    }
+}

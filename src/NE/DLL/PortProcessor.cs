@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using System.IO.Ports;
+
+namespace NORDALIO.NE.DLL
+{
+    /// <summary>
+    /// Wraps a serial port and raises Recive with each block of bytes read.
+    /// </summary>
+    class PortProcessor
+    {
+        protected int PortBaund { get; set; } = 19200;
+        public PortProcessor()
+        {
+        }
+        public PortProcessor(string PortName)
+        {
+            this.PortName = PortName;
+        }
+        public PortProcessor(string PortName, int PortBaund) : this(PortName)
+        {
+            this.PortBaund = PortBaund;
+        }
+        public event EventHandler<byte[]> Recive;
+        public bool IsInited { get; protected set; }
+        public SerialPort Port { get; protected set; }
+        protected string PortName { get; set; }
+        public virtual void Init(string portName, int baund)
+        {
+            this.PortName = portName;
+            this.PortBaund = baund;
+            InitComponent();
+        }
+
+        /// <summary>
+        /// Opens the port only if its name is currently listed; otherwise IsInited stays false and
+        /// nothing is created.
+        /// </summary>
+        public virtual void InitComponent()
+        {
+            if (IsInited)
+            {
+                // Reopens a port that has already been set up but has since closed.
+                if (!Port.IsOpen) Port.Open();
+            }
+            else
+            {
+                IsInited = SerialPort.GetPortNames().Contains(PortName);
+                if (IsInited)
+                {
+                    Port = new SerialPort(PortName, PortBaund);
+                    Port.DtrEnable = true;
+                    Port.RtsEnable = true;
+                    Port.DataReceived += Port_DataReceived;
+                    Port.ErrorReceived += Port_ErrorReceived;
+                    Port.Open();
+                }
+            }
+        }
+
+        private void Port_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
+        {
+            NORDALIOApi.Log.Log("Port_ErrorReceived");
+        }
+
+        public void Write(byte[] sd, int v)
+        {
+            Write(sd, v, false);
+        }
+        /// <summary>
+        /// Write errors are swallowed; they are printed only when cw is true.
+        /// </summary>
+        public void Write(byte[] sd, int v, bool cw = false)
+        {
+            try
+            {
+                if (Port != null && Port.IsOpen)
+                {
+                    Port.Write(sd, 0, v);
+                }
+            }
+            catch (Exception e)
+            {
+                if (cw)
+                {
+                    Console.WriteLine(e.Message);
+                    Console.WriteLine(string.Join(" ", Array.ConvertAll(sd.Take(v).ToArray(), o => o.ToString("X2"))));
+                }
+            }
+        }
+        protected void Port_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            // One event may hold part of a frame or several frames, so the framing helpers must
+            // put them back together.
+            int bytesToRead = Port.BytesToRead;
+            byte[] array = new byte[bytesToRead];
+            try
+            {
+                Port.Read(array, 0, bytesToRead);
+            }
+            catch (Exception iEX)
+            {
+                NORDALIOApi.Log.Log("Port_Received_Exception:" + iEX.Message);
+                return;
+            }
+            // Raised asynchronously with the port as sender, so blocks can reach handlers out of
+            // order.
+            Recive?.BeginInvoke(Port, array, null, null);
+
+        }
+    }
+}
