@@ -36,7 +36,7 @@ namespace NORDALIO.NE.DLL
         private static string LastError = string.Empty;
         private static UdpClient client;
         private static object SendLock = new object();
-        public static NORDALIOLog Log;
+        public static NORDALIOLog Log = new NORDALIOLog(DateTime.Now);
         private static PortProcessor Port;
         private static ReUDP Udp;
         private static Thread statusThread;
