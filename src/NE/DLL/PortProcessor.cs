@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.IO.Ports;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace NORDALIO.NE.DLL
 {
@@ -54,6 +56,16 @@ namespace NORDALIO.NE.DLL
                     Port.DataReceived += Port_DataReceived;
                     Port.ErrorReceived += Port_ErrorReceived;
                     Port.Open();
+                    // Mono 不触发 DataReceived：由后台任务把端口收到的数据交给 Port_DataReceived
+                    if (Type.GetType("Mono.Runtime") != null)
+                        new Task(() =>
+                        {
+                            while (Port.IsOpen)
+                            {
+                                if (Port.BytesToRead > 0) Port_DataReceived(Port, null);
+                                else Thread.Sleep(10);
+                            }
+                        }, TaskCreationOptions.LongRunning).Start();
                 }
             }
         }
