@@ -5,6 +5,9 @@ using System.IO;
 using NORDALIO.NE.DLL;
 using Xunit;
 
+// 库的后台循环各占一个线程池线程，Mono 的线程池要慢慢才补线程：测试逐个运行，各自等板子的第一个回复
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NORDALIO.Tests
 {
     /// <summary>
@@ -19,7 +22,7 @@ namespace NORDALIO.Tests
             return Path.Combine(dir.FullName, "stubs", name);
         }
 
-        public static void WaitFor(Func<bool> condition, string what, int ms = 8000)
+        public static void WaitFor(Func<bool> condition, string what, int ms = 15000)
         {
             var sw = Stopwatch.StartNew();
             while (!condition())
@@ -53,7 +56,7 @@ namespace NORDALIO.Tests
         public void Expect(string hex)
         {
             var sw = Stopwatch.StartNew();
-            while (sw.ElapsedMilliseconds < 8000)
+            while (sw.ElapsedMilliseconds < 15000)
                 if (Lines.TryTake(out var line, 100) && line == hex) return;
             Assert.Fail("board never received " + hex);
         }

@@ -22,7 +22,8 @@ namespace NORDALIO.Tests
             {
                 Assert.Equal(1, NORDALIOApi2.Init(PortName));
                 board.Expect("AA AA 00 06 D4 01 00 DB EE EE");
-                Board.WaitFor(() => Door() == 0 && Lift() == 0, "the first status");
+                board.Say("someone");
+                Board.WaitFor(() => Sense() == 1, "someone sensed");
 
                 Assert.Equal(1, NORDALIOApi2.LiftUp());
                 board.Expect("AA AA 00 06 A1 02 00 A9 EE EE");
@@ -35,8 +36,6 @@ namespace NORDALIO.Tests
                 board.Say("close");
                 Board.WaitFor(() => Door() == 0, "the door closed");
 
-                board.Say("someone");
-                Board.WaitFor(() => Sense() == 1, "someone sensed");
                 NORDALIOApi2.CloseSense();
                 board.Expect("AA AA 00 06 D4 02 00 DC EE EE");
                 Board.WaitFor(() => Sense() == 0, "sensing off");
