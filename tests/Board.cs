@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using NORDALIO.NE.DLL;
 using Xunit;
 
 // 库的后台循环各占一个线程池线程，Mono 的线程池要慢慢才补线程：测试逐个运行，各自等板子的第一个回复
@@ -22,12 +21,12 @@ namespace NORDALIO.Tests
             return Path.Combine(dir.FullName, "stubs", name);
         }
 
-        public static void WaitFor(Func<bool> condition, string what, int ms = 15000)
+        public static void WaitFor(Func<bool> condition, string what)
         {
             var sw = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(sw.ElapsedMilliseconds < ms, "timed out waiting for " + what);
+                Assert.True(sw.ElapsedMilliseconds < 15000, "timed out waiting for " + what);
                 System.Threading.Thread.Sleep(50);
             }
         }
