@@ -24,7 +24,9 @@ namespace NORDALIO.Tests
         {
             var helper = new DataHelperV2();
             var got = new BlockingCollection<byte[]>();
+            var second = new BlockingCollection<byte[]>();
             helper.PackageRecive += (s, p) => got.Add(p);
+            helper.PackageRecive += (s, p) => second.Add(p);
             helper.Init();
             // 噪声 + 半帧
             helper.Handle(Hex("01 02 AA AA 00 06 A1"));
@@ -33,6 +35,17 @@ namespace NORDALIO.Tests
                               "AA AA 00 05 F6 00 FB EE EE AA AA 00 05 F7 00 FC EE EE"));
             Assert.Equal(new[] { "AA-AA-00-05-F6-00-FB-EE-EE", "AA-AA-00-05-F7-00-FC-EE-EE", "AA-AA-00-06-A1-02-00-A9-EE-EE" },
                 Take(got, 3));
+            Assert.DoesNotContain("missing", Take(second, 3));
+
+            // 包体里有 EE 的帧分两次到
+            helper.Handle(Hex("AA AA 00 07 F6 EE EE"));
+            Thread.Sleep(100);
+            helper.Handle(Hex("02 D9 EE EE"));
+            // 校验和在 0x8000 以上的长帧，和只有一个结束字节的帧
+            var longFrame = "AA AA 00 86 " + string.Join(" ", Enumerable.Repeat("FF", 130)) + " 82 04 EE EE";
+            helper.Handle(Hex(longFrame + " AA AA 00 06 A1 02 00 A9 EE 00"));
+            Assert.Equal(new[] { "AA-AA-00-06-A1-02-00-A9-EE-00", "AA-AA-00-07-F6-EE-EE-02-D9-EE-EE", Hex(longFrame).ToHexString() },
+                Take(got, 3));
         }
 
         [Fact]
@@ -40,7 +53,9 @@ namespace NORDALIO.Tests
         {
             var helper = new DataHelper();
             var got = new BlockingCollection<byte[]>();
+            var second = new BlockingCollection<byte[]>();
             helper.PackageRecive += (s, p) => got.Add(p);
+            helper.PackageRecive += (s, p) => second.Add(p);
             helper.Init();
             helper.Handle(Hex("33 AA 00 05 00 00"));
             Thread.Sleep(100);
@@ -48,6 +63,7 @@ namespace NORDALIO.Tests
                               "AA 00 07 00 00 00 31 00 51 00 EE AA 00 05 00 00 00 32 00 52 00 EE"));
             Assert.Equal(new[] { "AA-00-05-00-00-00-31-00-51-00-EE", "AA-00-05-00-00-00-32-00-52-00-EE", "AA-00-07-00-00-00-31-00-51-00-EE" },
                 Take(got, 3));
+            Assert.DoesNotContain("missing", Take(second, 3));
         }
 
         [Fact]

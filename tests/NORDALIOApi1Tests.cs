@@ -46,6 +46,15 @@ namespace NORDALIO.Tests
                 board.Expect("AA 00 06 00 00 00 31 53 52 00 EE 72");
                 Board.WaitFor(() => Sense() == 0, "sensing off");
             }
+            // 板子不再发状态：指令最多等三秒，返回 -1
+            NORDALIOApi1.OpenUV();
+            var result = 0;
+            var call = new System.Threading.Thread(() => result = NORDALIOApi1.OpenUV()) { IsBackground = true };
+            call.Start();
+            Assert.True(call.Join(10000), "OpenUV never returned");
+            Assert.Equal(-1, result);
+            NORDALIOApi1.GetLastError(out var timeout);
+            Assert.Contains("没有收到设备状态", timeout);
         }
     }
 }

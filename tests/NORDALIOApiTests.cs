@@ -74,6 +74,19 @@ namespace NORDALIO.Tests
             var config = typeof(NORDALIOApi).Assembly.GetType("NORDALIO.NE.DLL.Config.Config_NORDALIO");
             ((INIConfigBase)config.GetProperty("Inistance").GetValue(null)).Read();
 
+            // 收雷达报文的 ReUDP：还没有处理程序时、处理程序出错后都接着收
+            var udp = new ReUDP();
+            udp.Init();
+            Radar("Sense:0");
+            Thread.Sleep(1000);
+            var heard = new System.Collections.Concurrent.BlockingCollection<string>();
+            udp.Recive += (s, b) => { heard.Add(Encoding.UTF8.GetString(b)); if (heard.Count == 1) throw new InvalidOperationException(); };
+            Radar("Sense:1");
+            Assert.True(heard.TryTake(out var first, 5000));
+            Radar("Sense:2");
+            Assert.True(heard.TryTake(out var next, 5000) && next == "Sense:2");
+            ((UdpClient)typeof(ReUDP).GetField("SendClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(udp)).Close();
+
             using (var board = new Board("v2", PortName))
             try
             {

@@ -74,7 +74,7 @@ namespace NORDALIO.NE.DLL
         {
 
             // Raised asynchronously, so handlers may run in parallel and out of order.
-            PackageRecive?.BeginInvoke(this, ls, null, null);
+            new Task(() => PackageRecive?.Invoke(this, ls)).Start();
         }
 
     }

@@ -44,15 +44,19 @@ namespace NORDALIO.NE.DLL
                 flag_Recive.WaitOne();
                 while (bufs.IsEmpty == false)
                 {
-                    // Waits until at least two head and two end bytes are queued before trying a
-                    // frame; this scans the whole queue every pass.
-                    if (bufs.Count(e => e == head) < 2 || bufs.Count(e => e == end) < 2) break;
+                    // Waits until two head bytes and an end byte are queued before trying a frame;
+                    // this scans the whole queue every pass.
+                    if (bufs.Count(e => e == head) < 2 || bufs.Count(e => e == end) < 1) break;
                     bufs.TryPeek(out var headr);
                     if (headr != head)
                     {
                         bufs.TryDequeue(out var _);
                         continue;
                     }
+                    // Nothing is taken until the whole body has arrived; the frame is tried again
+                    // when more data comes.
+                    var q = bufs.ToArray();
+                    if (q[1] == head && (q.Length < 4 || q.Length < 4 + BitConverter.ToInt16(new[] { q[3], q[2] }, 0))) break;
                     ls.Clear();
                     if (bufs.TryDequeue(out var headb))
                     {
@@ -82,8 +86,7 @@ namespace NORDALIO.NE.DLL
                     // The length is sent high byte first, so it is reversed for little-endian
                     // BitConverter, e.g. 00 07 gives 7.
                     var len1 = BitConverter.ToInt16(lens.Reverse().ToArray(), 0);
-                    // If the body has not fully arrived, the bytes already taken are lost when the
-                    // loop breaks.
+                    // The body has fully arrived (checked above before any byte was taken).
                     if (bufs.Count < len1) break;
                     for (int i = 0; i < len1; i++)
                     {
@@ -109,7 +112,7 @@ namespace NORDALIO.NE.DLL
         {
             if (ls.Count < 6) return false;
             var checkBytes = ls.GetRange(ls.Count() - 4, 2).ToArray();
-            var check = BitConverter.ToInt16(checkBytes.Reverse().ToArray(), 0);
+            var check = BitConverter.ToUInt16(checkBytes.Reverse().ToArray(), 0);
             var cmd = ls.GetRange(2, ls.Count() - 4 - 2).ToArray();
             var checkReslut = checksum(cmd);
             return checkReslut == check;
@@ -129,7 +132,7 @@ namespace NORDALIO.NE.DLL
 
         private void HandlePackage(byte[] ls)
         {
-            PackageRecive?.BeginInvoke(this, ls, null, null);
+            new Task(() => PackageRecive?.Invoke(this, ls)).Start();
         }
     }
 }

@@ -360,11 +360,11 @@ namespace NORDALIO.NE.DLL
                 helper.PackageRecive += Helper_PackageRecive;
                 //初始化包解析库
                 helper.Init();
+                //初始化对象（在打开端口前，F7 包一到就要用它）
+                client = new UdpClient(0);
                 //初始化设备
                 Port.InitComponent();
 
-                //初始化对象
-                client = new UdpClient(0);
                 sendThread = new Thread(SendTask) { IsBackground = true };
                 sendThread.Start();
                 //启动轮询检测状态

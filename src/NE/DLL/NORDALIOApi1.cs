@@ -33,7 +33,7 @@ namespace NORDALIO.NE.DLL
 
         private static object SendLock = new object();
 
-        private static NORDALIOLog Log;
+        private static NORDALIOLog Log = new NORDALIOLog(DateTime.Now);
 
         private static PortProcessor Port;
 
@@ -89,6 +89,7 @@ namespace NORDALIO.NE.DLL
                 return -1;
             }
             var sendData = CreateCMD(4, 33);
+            if (sendData == null) return -1;
             Port.Write(sendData, sendData.Length);
             if (IsDebug)
                 Console.WriteLine("发送：" + sendData.ToHexString());
@@ -119,6 +120,7 @@ namespace NORDALIO.NE.DLL
                 return -1;
             }
             var sendData = CreateCMD(3, 17);
+            if (sendData == null) return -1;
             Port.Write(sendData, sendData.Length);
             if (IsDebug)
                 Console.WriteLine("发送：" + sendData.ToHexString());
@@ -302,6 +304,7 @@ namespace NORDALIO.NE.DLL
             }
 
             var sendData = CreateCMD(1, 2);
+            if (sendData == null) return -1;
             Port.Write(sendData, sendData.Length);
             if (IsDebug)
                 Console.WriteLine("发送：" + sendData.ToHexString());
@@ -333,6 +336,7 @@ namespace NORDALIO.NE.DLL
             }
 
             var sendData = CreateCMD(1, 1);
+            if (sendData == null) return -1;
             Port.Write(sendData, sendData.Length);
             if (IsDebug)
                 Console.WriteLine("发送：" + sendData.ToHexString());
@@ -366,6 +370,7 @@ namespace NORDALIO.NE.DLL
             }
 
             var sendData = CreateCMD(5, 51);
+            if (sendData == null) return -1;
             Port.Write(sendData, sendData.Length);
             if (IsDebug)
                 Console.WriteLine("发送：" + sendData.ToHexString());
@@ -397,6 +402,7 @@ namespace NORDALIO.NE.DLL
             }
 
             var sendData = CreateCMD(4, 34);
+            if (sendData == null) return -1;
             Port.Write(sendData, sendData.Length);
             if (IsDebug)
                 Console.WriteLine("发送：" + sendData.ToHexString());
@@ -427,6 +433,7 @@ namespace NORDALIO.NE.DLL
                 return -1;
             }
             var sendData = CreateCMD(3, 18);
+            if (sendData == null) return -1;
             Port.Write(sendData, sendData.Length);
             if (IsDebug)
                 Console.WriteLine("发送：" + sendData.ToHexString());
@@ -448,6 +455,7 @@ namespace NORDALIO.NE.DLL
             if (IsInit)
             {
                 var sendData = CreateCMD(7, 83);
+                if (sendData == null) return;
                 Port.Write(sendData, sendData.Length);
                 if (IsDebug)
                     Console.WriteLine("发送：" + sendData.ToHexString());
@@ -456,14 +464,21 @@ namespace NORDALIO.NE.DLL
         }
         /// <summary>
         /// Builds a command by patching one byte of the most recent 11-byte status package and
-        /// appending an XOR of those 11 bytes, so the result is always 12 bytes.
+        /// appending an XOR of those 11 bytes, so the result is 12 bytes; null when no status
+        /// package arrives within three seconds.
         /// </summary>
         private static byte[] CreateCMD(int num, byte b)
         {
-            // Blocks until a status package has arrived since the last command, so each command is
-            // based on fresh device state; before the first package, the caller waits
-            // indefinitely.
-            waitFlag.WaitOne();
+            // Waits until a status package has arrived since the last command, so each command is
+            // based on fresh device state; without one the command fails and sets LastError.
+            if (!waitFlag.WaitOne(3000))
+            {
+                LastError = "发送指令失败：3秒内没有收到设备状态";
+                Console.WriteLine(LastError);
+                if (EnableLog)
+                    Log.Log(LastError);
+                return null;
+            }
             // This is the same array the receive handler stored, not a copy, so the patch also
             // changes the cached status data.
             var cmdByte = ReciveData;
@@ -508,6 +523,7 @@ namespace NORDALIO.NE.DLL
             if (IsInit)
             {
                 var sendData = CreateCMD(7, 84);
+                if (sendData == null) return;
                 Port.Write(sendData, sendData.Length);
                 if (IsDebug)
                     Console.WriteLine("发送：" + sendData.ToHexString());

@@ -417,10 +417,12 @@ namespace NORDALIO.NE.DLL
     }
 
     /// <summary>
-    /// Opens and closes the file on every call, creating the directory and file as needed.
+    /// Opens and closes the file on every call, creating the directory and file as needed; one
+    /// call at a time across all instances, so threads logging together do not collide on the file.
     /// </summary>
     public class NORDALIOLog
     {
+        private static object LogLock = new object();
         public string LogDirectory { get; set; }
         public string TxtFileName { get; set; }
         public string FullName { get; set; }
@@ -435,11 +437,14 @@ namespace NORDALIO.NE.DLL
 
         public void Log(string log)
         {
-            if (!Directory.Exists(LogDirectory))
-                Directory.CreateDirectory(LogDirectory);
-            using (StreamWriter sw = File.Exists(FullName) ? File.AppendText(FullName) : File.CreateText(FullName))
+            lock (LogLock)
             {
-                sw.WriteLine($"{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")}：{log}");
+                if (!Directory.Exists(LogDirectory))
+                    Directory.CreateDirectory(LogDirectory);
+                using (StreamWriter sw = File.Exists(FullName) ? File.AppendText(FullName) : File.CreateText(FullName))
+                {
+                    sw.WriteLine($"{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")}：{log}");
+                }
             }
         }
     }

@@ -29,6 +29,8 @@ namespace NORDALIO.NE.DLL
         protected string PortName { get; set; }
         public virtual void Init(string portName, int baund)
         {
+            // 换了端口或波特率时关掉旧端口，按新设置重新打开
+            if (IsInited && (portName != PortName || baund != PortBaund)) { Port.Close(); IsInited = false; }
             this.PortName = portName;
             this.PortBaund = baund;
             InitComponent();
@@ -57,12 +59,13 @@ namespace NORDALIO.NE.DLL
                     Port.ErrorReceived += Port_ErrorReceived;
                     Port.Open();
                     // Mono 不触发 DataReceived：由后台任务把端口收到的数据交给 Port_DataReceived
+                    var port = Port;
                     if (Type.GetType("Mono.Runtime") != null)
                         new Task(() =>
                         {
-                            while (Port.IsOpen)
+                            while (port.IsOpen)
                             {
-                                if (Port.BytesToRead > 0) Port_DataReceived(Port, null);
+                                if (port.BytesToRead > 0) Port_DataReceived(port, null);
                                 else Thread.Sleep(10);
                             }
                         }, TaskCreationOptions.LongRunning).Start();
@@ -108,16 +111,16 @@ namespace NORDALIO.NE.DLL
             byte[] array = new byte[bytesToRead];
             try
             {
-                Port.Read(array, 0, bytesToRead);
+                Array.Resize(ref array, Port.Read(array, 0, bytesToRead));
             }
             catch (Exception iEX)
             {
                 NORDALIOApi.Log.Log("Port_Received_Exception:" + iEX.Message);
                 return;
             }
-            // Raised asynchronously with the port as sender, so blocks can reach handlers out of
-            // order.
-            Recive?.BeginInvoke(Port, array, null, null);
+            // Raised on the reading thread with the port as sender, so blocks reach handlers in
+            // the order they were read.
+            Recive?.Invoke(Port, array);
 
         }
     }

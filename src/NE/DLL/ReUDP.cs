@@ -36,15 +36,16 @@ namespace NORDALIO.NE.DLL
                 UdpClient s = sender.u;
                 IPEndPoint e = sender.e;
                 byte[] bytes = s.EndReceive(ar, ref e);
-                // Throws if no handler is attached; the catch then stops receiving, because the
-                // next BeginReceive is never reached.
-                Recive.Invoke(this, bytes);
+                Recive?.Invoke(this, bytes);
                 s.BeginReceive(new AsyncCallback(ReciveService), sender);
             }
             catch (Exception e)
             {
-                // Any error ends the receive loop for good.
+                // An error in one receive or its handler is printed and the next receive is started,
+                // unless the client has been closed.
                 Console.WriteLine("UDP接收错误：" + e.Message);
+                if (!(e is ObjectDisposedException))
+                    ((UdpState)ar.AsyncState).u.BeginReceive(new AsyncCallback(ReciveService), ar.AsyncState);
             }
         }
     }
