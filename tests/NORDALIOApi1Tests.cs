@@ -46,7 +46,7 @@ namespace NORDALIO.Tests
                 board.Expect("AA 00 06 00 00 00 31 53 52 00 EE 72");
                 Board.WaitFor(() => Sense() == 0, "sensing off");
             }
-            // 板子不再发状态：指令最多等三秒，返回 -1
+            // 板子不再发状态：第一条指令用掉最后收到的状态，下一条最多等三秒，返回 -1
             NORDALIOApi1.OpenUV();
             var result = 0;
             var call = new System.Threading.Thread(() => result = NORDALIOApi1.OpenUV()) { IsBackground = true };

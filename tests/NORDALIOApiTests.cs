@@ -82,7 +82,7 @@ namespace NORDALIO.Tests
             var heard = new System.Collections.Concurrent.BlockingCollection<string>();
             udp.Recive += (s, b) => { heard.Add(Encoding.UTF8.GetString(b)); if (heard.Count == 1) throw new InvalidOperationException(); };
             Radar("Sense:1");
-            Assert.True(heard.TryTake(out var first, 5000));
+            Assert.True(heard.TryTake(out _, 5000));
             Radar("Sense:2");
             Assert.True(heard.TryTake(out var next, 5000) && next == "Sense:2");
             ((UdpClient)typeof(ReUDP).GetField("SendClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(udp)).Close();
