@@ -85,7 +85,7 @@ namespace NORDALIO.Tests
             Assert.True(heard.TryTake(out _, 5000));
             Radar("Sense:2");
             Assert.True(heard.TryTake(out var next, 5000) && next == "Sense:2");
-            ((UdpClient)typeof(ReUDP).GetField("SendClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(udp)).Close();
+            ((UdpClient)typeof(ReUDP).GetField("ReceiveClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(udp)).Close();
 
             using (var board = new Board("v2", PortName))
             try

@@ -16,17 +16,16 @@ namespace NORDALIO.NE.DLL
             public IPEndPoint e;
         }
         public event EventHandler<byte[]> Recive;
-        UdpClient SendClient;
-        IPEndPoint SendRemote;
+        UdpClient ReceiveClient;
         public void Init()
         {
             IPEndPoint remote = new IPEndPoint(IPAddress.Any, 18888);
-            SendClient = new UdpClient(remote);
+            ReceiveClient = new UdpClient(remote);
             UdpState state = new UdpState();
             state.e = remote;
-            state.u = SendClient;
+            state.u = ReceiveClient;
 
-            SendClient.BeginReceive(new AsyncCallback(ReciveService), state);
+            ReceiveClient.BeginReceive(new AsyncCallback(ReciveService), state);
         }
         protected void ReciveService(IAsyncResult ar)
         {
