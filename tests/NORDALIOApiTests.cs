@@ -72,7 +72,7 @@ namespace NORDALIO.Tests
             entity.WriteValue("ROOT", "RadarPath", Board.Stub("radar"));
             // Config_NORDALIO 每个进程只读一次：重新读一遍，如同主程序重新启动
             var config = typeof(NORDALIOApi).Assembly.GetType("NORDALIO.NE.DLL.Config.Config_NORDALIO");
-            ((INIConfigBase)config.GetProperty("Inistance").GetValue(null)).Read();
+            ((INIConfigBase)config.GetProperty("Instance").GetValue(null)).Read();
 
             // 收雷达报文的 ReUDP：还没有处理程序时、处理程序出错后都接着收
             var udp = new ReUDP();

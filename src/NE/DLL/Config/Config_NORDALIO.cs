@@ -13,6 +13,6 @@ namespace NORDALIO.NE.DLL.Config
         public static string RadarProcessName { get; set; } = "Radar影核MINI";
         public static string RadarPath { get; set; }
         protected override string INIConfigPath => Path.Combine(Environment.CurrentDirectory, "resources\\app\\exe", "NORDALIO.ini");
-        public static Config_NORDALIO Inistance { get; } = new Config_NORDALIO();
+        public static Config_NORDALIO Instance { get; } = new Config_NORDALIO();
     }
 }
