@@ -11,7 +11,7 @@ namespace NORDALIO.NE.DLL
     /// </summary>
     class PortProcessor
     {
-        protected int PortBaund { get; set; } = 19200;
+        protected int PortBaud { get; set; } = 19200;
         public PortProcessor()
         {
         }
@@ -19,20 +19,20 @@ namespace NORDALIO.NE.DLL
         {
             this.PortName = PortName;
         }
-        public PortProcessor(string PortName, int PortBaund) : this(PortName)
+        public PortProcessor(string PortName, int PortBaud) : this(PortName)
         {
-            this.PortBaund = PortBaund;
+            this.PortBaud = PortBaud;
         }
         public event EventHandler<byte[]> Recive;
         public bool IsInited { get; protected set; }
         public SerialPort Port { get; protected set; }
         protected string PortName { get; set; }
-        public virtual void Init(string portName, int baund)
+        public virtual void Init(string portName, int baud)
         {
             // 换了端口或波特率时关掉旧端口，按新设置重新打开
-            if (IsInited && (portName != PortName || baund != PortBaund)) { Port.Close(); IsInited = false; }
+            if (IsInited && (portName != PortName || baud != PortBaud)) { Port.Close(); IsInited = false; }
             this.PortName = portName;
-            this.PortBaund = baund;
+            this.PortBaud = baud;
             InitComponent();
         }
 
@@ -52,7 +52,7 @@ namespace NORDALIO.NE.DLL
                 IsInited = SerialPort.GetPortNames().Contains(PortName);
                 if (IsInited)
                 {
-                    Port = new SerialPort(PortName, PortBaund);
+                    Port = new SerialPort(PortName, PortBaud);
                     Port.DtrEnable = true;
                     Port.RtsEnable = true;
                     Port.DataReceived += Port_DataReceived;
@@ -78,28 +78,28 @@ namespace NORDALIO.NE.DLL
             NORDALIOApi.Log.Log("Port_ErrorReceived");
         }
 
-        public void Write(byte[] sd, int v)
+        public void Write(byte[] data, int count)
         {
-            Write(sd, v, false);
+            Write(data, count, false);
         }
         /// <summary>
-        /// Write errors are swallowed; they are printed only when cw is true.
+        /// Write errors are swallowed; they are printed only when printError is true.
         /// </summary>
-        public void Write(byte[] sd, int v, bool cw = false)
+        public void Write(byte[] data, int count, bool printError = false)
         {
             try
             {
                 if (Port != null && Port.IsOpen)
                 {
-                    Port.Write(sd, 0, v);
+                    Port.Write(data, 0, count);
                 }
             }
             catch (Exception e)
             {
-                if (cw)
+                if (printError)
                 {
                     Console.WriteLine(e.Message);
-                    Console.WriteLine(string.Join(" ", Array.ConvertAll(sd.Take(v).ToArray(), o => o.ToString("X2"))));
+                    Console.WriteLine(string.Join(" ", Array.ConvertAll(data.Take(count).ToArray(), o => o.ToString("X2"))));
                 }
             }
         }
