@@ -70,7 +70,7 @@ namespace NORDALIO.NE.DLL
             set;
         }
 
-        private static int _liftStatus = 0;
+        private static int commandedLiftStatus = 0;
         private static bool IsVirba = false; //是否开启震动
 
         /// <summary>
@@ -513,7 +513,7 @@ namespace NORDALIO.NE.DLL
             SendCMD(sendData);
             // Records the commanded direction, which Helper_PackageRecive falls back to when the
             // device reports an ambiguous lift state.
-            _liftStatus = 0;
+            commandedLiftStatus = 0;
             GetSenseStatus(out var senseStatus);
             Console.WriteLine($"调用了下降函数，感应状态：{(senseStatus == 1 ? "有人" : "无人")}");
 
@@ -546,7 +546,7 @@ namespace NORDALIO.NE.DLL
             var sendData = CreateCMD(new byte[] { 0xA1, 0x02, });
             SendCMD(sendData);
             // Records the commanded direction for the same fallback used in Helper_PackageRecive.
-            _liftStatus = 1;
+            commandedLiftStatus = 1;
             GetSenseStatus(out var senseStatus);
             Console.WriteLine($"调用了上升函数，感应状态：{(senseStatus == 1 ? "有人" : "无人")}");
 
@@ -707,7 +707,7 @@ namespace NORDALIO.NE.DLL
             // When the head status reads 2 and byte 6 is 3, the lift status comes from the
             // direction last commanded by LiftUp or LiftDown rather than from the device.
             if(Ext.GetHeadStatus(e[7]) == 2 && e[6] == 3)
-                LiftStatus = _liftStatus;
+                LiftStatus = commandedLiftStatus;
             else
              LiftStatus = Ext.GetHeadStatus(e[7]);
             CabinetStatus = Ext.GetCabinetStatusV2(e[9]);
