@@ -59,12 +59,12 @@ namespace NORDALIO.NE.DLL
                     if (idx > 0) ls.RemoveRange(0, idx);
                     else if (idx < 0) ls.Clear();
                     if (ls.Count < cnt) break;
-                    var p2 = ls.Take(cnt).ToArray();
+                    var frame = ls.Take(cnt).ToArray();
                     ls.RemoveRange(0, cnt);
                     // A frame with the wrong last byte is dropped as a whole, and the search goes
                     // on after it.
-                    if (p2.Last() != end) continue;
-                    HandlePackage(p2);
+                    if (frame.Last() != end) continue;
+                    HandlePackage(frame);
 
                 } while (ls.Count >= cnt);
             }

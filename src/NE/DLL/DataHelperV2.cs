@@ -47,8 +47,8 @@ namespace NORDALIO.NE.DLL
                     // Waits until two head bytes and an end byte are queued before trying a frame;
                     // this scans the whole queue every pass.
                     if (bufs.Count(e => e == head) < 2 || bufs.Count(e => e == end) < 1) break;
-                    bufs.TryPeek(out var headr);
-                    if (headr != head)
+                    bufs.TryPeek(out var first);
+                    if (first != head)
                     {
                         bufs.TryDequeue(out var _);
                         continue;
@@ -58,22 +58,22 @@ namespace NORDALIO.NE.DLL
                     var q = bufs.ToArray();
                     if (q[1] == head && (q.Length < 4 || q.Length < 4 + BitConverter.ToInt16(new[] { q[3], q[2] }, 0))) break;
                     ls.Clear();
-                    if (bufs.TryDequeue(out var headb))
+                    if (bufs.TryDequeue(out var head1))
                     {
-                        ls.Add(headb);
+                        ls.Add(head1);
                     }
-                    bufs.TryPeek(out var headb2);
+                    bufs.TryPeek(out var second);
                     // The second byte must also be a head; otherwise both bytes are dropped and
                     // the search starts again.
-                    if (headb2 != head)
+                    if (second != head)
                     {
                         bufs.TryDequeue(out var _);
                         ls.Clear();
                         continue;
                     }
-                    if (bufs.TryDequeue(out var headb2X))
+                    if (bufs.TryDequeue(out var head2))
                     {
-                        ls.Add(headb2X);
+                        ls.Add(head2);
                     }
                     var lens = new byte[2];
                     for (int i = 0; i < 2; i++)
@@ -85,13 +85,13 @@ namespace NORDALIO.NE.DLL
 
                     // The length is sent high byte first, so it is reversed for little-endian
                     // BitConverter, e.g. 00 07 gives 7.
-                    var len1 = BitConverter.ToInt16(lens.Reverse().ToArray(), 0);
+                    var length = BitConverter.ToInt16(lens.Reverse().ToArray(), 0);
                     // The body has fully arrived (checked above before any byte was taken).
-                    if (bufs.Count < len1) break;
-                    for (int i = 0; i < len1; i++)
+                    if (bufs.Count < length) break;
+                    for (int i = 0; i < length; i++)
                     {
-                        bufs.TryDequeue(out var _3);
-                        ls.Add(_3);
+                        bufs.TryDequeue(out var b);
+                        ls.Add(b);
                     }
 
                     if (!DoCheck(ls)) continue;
@@ -114,8 +114,7 @@ namespace NORDALIO.NE.DLL
             var checkBytes = ls.GetRange(ls.Count() - 4, 2).ToArray();
             var check = BitConverter.ToUInt16(checkBytes.Reverse().ToArray(), 0);
             var cmd = ls.GetRange(2, ls.Count() - 4 - 2).ToArray();
-            var checkReslut = checksum(cmd);
-            return checkReslut == check;
+            return checksum(cmd) == check;
         }
 
         private int checksum(byte[] data)
