@@ -75,13 +75,13 @@ namespace NORDALIO.Config
         public string ReadValue(string section, string key, int len = 65535)
         {
             var retVal = new StringBuilder(len);
-            var value = GetPrivateProfileString(section, key, "", retVal, len, Path);
+            GetPrivateProfileString(section, key, "", retVal, len, Path);
             return retVal.ToString();
         }
         public byte[] ReadValues(string section, string key, int len = 65535)
         {
             var retVal = new byte[len];
-            var value = GetPrivateProfileString(section, key, "", retVal, len, Path);
+            GetPrivateProfileString(section, key, "", retVal, len, Path);
             return retVal;
         }
         /// <summary>
