@@ -80,7 +80,7 @@ namespace NORDALIO.NE.DLL
             return -1;
         }
         /// <summary>
-        /// 处理食谱状态
+        /// 处理感应状态
         /// </summary>
         public static int GetSenseStatus(this byte b)
         {
@@ -94,7 +94,7 @@ namespace NORDALIO.NE.DLL
             return -1;
         }
         /// <summary>
-        /// 处理食谱状态   v2
+        /// 处理感应状态   v2
         /// </summary>
         public static int GetSenseStatusV2(this byte b)
         {
